@@ -177,9 +177,9 @@ namespace ProgressiveSerpentSpawner
             foreach (var kv in BaseChance)
             {
                 var sd = kv.Key;
-                // When disabled, the stored base is written back so switching off the setting
-                // undoes the boost on the next pass.
-                float val = Enabled.Value ? Compute(kv.Value, bosses) : kv.Value;
+                // When disabled, or when the prefab was taken off the target list, the stored base
+                // is written back so the change undoes the boost on the next pass.
+                float val = Enabled.Value && IsTarget(sd) ? Compute(kv.Value, bosses) : kv.Value;
                 sd.m_spawnChance = val;
             }
             if (VerboseLog.Value)

@@ -65,7 +65,7 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
-    public void EnabledChangedWhilePlayingAppliesOnNextPass()
+    public void EnabledOrTargetsChangedWhilePlayingApplyOnNextPass()
     {
         BoostedWorld();
         Plugin.Enabled.Value = false;
@@ -74,6 +74,9 @@ public class PluginTests : IDisposable
         Plugin.Enabled.Value = true;
         Pass();
         Assert.Equal(60f, _serpent.m_spawnChance);
+        Plugin.TargetPrefabs.Value = "Leech";
+        Pass();
+        Assert.Equal(10f, _serpent.m_spawnChance);
     }
 
     [Fact]
