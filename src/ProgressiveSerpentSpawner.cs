@@ -179,8 +179,7 @@ namespace ProgressiveSerpentSpawner
                 var sd = kv.Key;
                 // When disabled, or when the prefab was taken off the target list, the stored base
                 // is written back so the change undoes the boost on the next pass.
-                float val = Enabled.Value && IsTarget(sd) ? Compute(kv.Value, bosses) : kv.Value;
-                sd.m_spawnChance = val;
+                sd.m_spawnChance = Enabled.Value && IsTarget(sd) ? Compute(kv.Value, bosses) : kv.Value;
             }
             if (VerboseLog.Value)
             {
